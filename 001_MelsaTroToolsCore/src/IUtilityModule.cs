@@ -6,7 +6,9 @@ public enum UtilityCategory
     Email,
     Reporting,
     DataExport,
-    Maintenance
+    Maintenance,
+    Taxes,
+    Miscellaneous
 }
 
 public interface IUtilityModule
@@ -16,7 +18,7 @@ public interface IUtilityModule
     string Description { get; }
     UtilityCategory Category { get; }
     /// <summary>
-    /// Presumably used to sort modules within the host, though nothing here reads it.
+    /// Sorts the modules within their category on the host's home view.
     /// </summary>
     int Order { get; }
 

@@ -14,4 +14,5 @@ public sealed class EmailSenderProfile
     public bool IsDefault { get; init; }
     public bool IsActive { get; init; } = true;
     public int? UneId { get; init; }
+    public bool IsGlobal => !UneId.HasValue;
 }

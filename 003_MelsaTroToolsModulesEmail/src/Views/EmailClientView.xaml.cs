@@ -3,7 +3,6 @@ using MelsaTro.Tools.Core.Infrastructure;
 using MelsaTro.Tools.Core.Configuration;
 using MelsaTro.Tools.Core.Logging;
 using MelsaTro.Tools.UI.Controls;
-using MelsaTro.Tools.Modules.Email.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
