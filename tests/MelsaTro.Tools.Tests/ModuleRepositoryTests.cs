@@ -1,9 +1,7 @@
 using System;
-using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using MelsaTro.Tools.Core.Configuration;
-using MelsaTro.Tools.Core.Infrastructure;
 using MelsaTro.Tools.Modules.Email;
 using MelsaTro.Tools.Modules.Taxes.Islr;
 using Xunit;
@@ -34,6 +32,9 @@ public class ModuleRepositoryTests(DatabaseFixture database)
 
         await repository.DeleteAsync("u1");
         Assert.Equal(new[] { "g1", "U2" }, (await repository.GetProfilesAsync(5)).Select(p => p.Id));
+
+        await GlobalConfigRepository.SetValueAsync("SenderProfilesJson", "[{ corrupto", "TOOLS.EMAIL");
+        Assert.Empty(await repository.GetProfilesAsync(5));
     }
 
     [Fact]
