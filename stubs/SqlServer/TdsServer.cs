@@ -57,6 +57,7 @@ public sealed class TdsServer : IDisposable
         _stop.Cancel();
         foreach (var listener in _listeners)
             listener.Stop();
+        Engine.Dispose();
     }
 }
 
