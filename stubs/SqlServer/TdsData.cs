@@ -9,7 +9,8 @@ namespace SqlServerStandIn;
 /// <summary>Reads a request's payload: little-endian numbers, UCS-2 text and typed RPC values.</summary>
 internal sealed class TdsReader(byte[] data)
 {
-    private static readonly DateTime BaseDate = new(1900, 1, 1);
+    /// <summary>Day 0 of datetime and smalldatetime.</summary>
+    public static readonly DateTime BaseDate = new(1900, 1, 1);
     private int _position;
 
     public bool AtEnd => _position >= data.Length;
@@ -132,7 +133,6 @@ internal sealed class TdsWriter
     /// <summary>SQL_Latin1_General_CP1_CI_AS, sent with nvarchar types and at login.</summary>
     public static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
 
-    private static readonly DateTime BaseDate = new(1900, 1, 1);
     private readonly MemoryStream _buffer = new();
 
     public byte[] ToArray() => _buffer.ToArray();
@@ -263,7 +263,7 @@ internal sealed class TdsWriter
             case "smalldatetime":
             {
                 var date = value as DateTime? ?? DateTime.Parse(Convert.ToString(value, invariant)!, invariant);
-                var days = (date.Date - BaseDate).Days;
+                var days = (date.Date - TdsReader.BaseDate).Days;
                 if (type.Name == "smalldatetime")
                 {
                     Byte(4).UInt16((ushort)days).UInt16((ushort)Math.Round(date.TimeOfDay.TotalMinutes));

@@ -66,7 +66,6 @@ internal sealed class TdsSession(TcpClient client, SqliteEngine engine)
     private const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, TransactionManager = 0x0E;
     private const ushort SpExecuteSql = 10;
     private const ushort BeginTransaction = 5, CommitTransaction = 7, RollbackTransaction = 8;
-    private static readonly IReadOnlyDictionary<string, object?> NoParameters = new Dictionary<string, object?>();
     private static long s_lastTransaction;
 
     private int _packetSize = 4096;
@@ -102,7 +101,7 @@ internal sealed class TdsSession(TcpClient client, SqliteEngine engine)
         {
             if (_inTransaction)
             {
-                try { engine.Execute("ROLLBACK", NoParameters); } catch (Exception) { }
+                try { engine.Execute("ROLLBACK", SqliteEngine.NoParameters); } catch (Exception) { }
                 engine.Gate.Release();
             }
         }
@@ -158,7 +157,7 @@ internal sealed class TdsSession(TcpClient client, SqliteEngine engine)
         {
             var request = new TdsReader(payload);
             request.SkipAllHeaders();
-            var result = type == Rpc ? RunRpc(request) : engine.Execute(request.Rest(), NoParameters);
+            var result = type == Rpc ? RunRpc(request) : engine.Execute(request.Rest(), SqliteEngine.NoParameters);
             var w = new TdsWriter();
             w.Results(result, type == Rpc);
             return w.ToArray();
@@ -212,7 +211,7 @@ internal sealed class TdsSession(TcpClient client, SqliteEngine engine)
                     if (!_inTransaction)
                         await engine.Gate.WaitAsync();
                     _inTransaction = true;
-                    engine.Execute("BEGIN", NoParameters);
+                    engine.Execute("BEGIN", SqliteEngine.NoParameters);
                     _transaction = Interlocked.Increment(ref s_lastTransaction);
                     w.EnvChange(8, TdsWriter.BVarbyte(BitConverter.GetBytes(_transaction)), TdsWriter.BVarbyte([]));
                     break;
@@ -220,7 +219,7 @@ internal sealed class TdsSession(TcpClient client, SqliteEngine engine)
                 case RollbackTransaction:
                     try
                     {
-                        engine.Execute(kind == CommitTransaction ? "COMMIT" : "ROLLBACK", NoParameters);
+                        engine.Execute(kind == CommitTransaction ? "COMMIT" : "ROLLBACK", SqliteEngine.NoParameters);
                     }
                     finally
                     {
