@@ -22,6 +22,11 @@ public class CoreRepositoryTests(DatabaseFixture database)
         Assert.Equal(1, database.Execute("SELECT COUNT(*) FROM [Core].[App.Config] WHERE [KeySetting] = @Key", ("@Key", "SmtpServer")));
 
         Assert.Null(await GlobalConfigRepository.GetValueAsync("NoExiste", "TOOLS.EMAIL"));
+
+        await GlobalConfigRepository.SetValueAsync("SmtpPort", "587", "TOOLS.EMAIL");
+        await GlobalConfigRepository.SetValueAsync("SmtpPort", "25", "TOOLS.OTRA");
+        Assert.Equal("587", await GlobalConfigRepository.GetValueAsync("SmtpPort", "TOOLS.EMAIL"));
+        Assert.Equal("25", await GlobalConfigRepository.GetValueAsync("SmtpPort", "TOOLS.OTRA"));
     }
 
     [Fact]

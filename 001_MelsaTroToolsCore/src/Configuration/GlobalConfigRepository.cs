@@ -72,7 +72,7 @@ public static class GlobalConfigRepository
     }
 
     /// <summary>
-    /// Inserts or updates a config entry for the given key.
+    /// Inserts or updates a config entry for the given key within its section.
     /// </summary>
     public static async Task SetValueAsync(
         string key,
@@ -90,6 +90,7 @@ public static class GlobalConfigRepository
             MERGE [Core].[App.Config] AS Target
             USING (SELECT @IdApp AS IdApp, @KeySetting AS KeySetting) AS Source
             ON Target.IdApp = Source.IdApp AND Target.KeySetting = Source.KeySetting
+                AND (Target.[Section] = @Section OR (Target.[Section] IS NULL AND @Section IS NULL))
             WHEN MATCHED THEN
                 UPDATE SET [Value] = @Value, [Section] = @Section
             WHEN NOT MATCHED THEN
