@@ -114,7 +114,7 @@ public class EmailSenderProfileRepository : IEmailSenderProfileRepository
 
     /// <summary>
     /// Returns every stored profile, inactive ones included; a missing, blank or "null" value
-    /// yields an empty list.
+    /// yields an empty list, and a value that fails to parse throws.
     /// </summary>
     private static async Task<IReadOnlyList<EmailSenderProfile>> LoadAllAsync()
     {
@@ -134,10 +134,10 @@ public class EmailSenderProfileRepository : IEmailSenderProfileRepository
 
             return deserialized ?? (IReadOnlyList<EmailSenderProfile>)Array.Empty<EmailSenderProfile>();
         }
-        catch
+        catch (JsonException ex)
         {
-            // Si el JSON está corrupto, tratamos como vacío para no romper el módulo
-            return Array.Empty<EmailSenderProfile>();
+            // Si el JSON está corrupto no se trata como vacío: un guardado posterior borraría los demás perfiles
+            throw new InvalidOperationException("Los perfiles de remitente guardados no se pueden leer: " + ex.Message, ex);
         }
     }
 

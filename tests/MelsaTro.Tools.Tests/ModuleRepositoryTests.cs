@@ -34,7 +34,9 @@ public class ModuleRepositoryTests(DatabaseFixture database)
         Assert.Equal(new[] { "g1", "U2" }, (await repository.GetProfilesAsync(5)).Select(p => p.Id));
 
         await GlobalConfigRepository.SetValueAsync("SenderProfilesJson", "[{ corrupto", "TOOLS.EMAIL");
-        Assert.Empty(await repository.GetProfilesAsync(5));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.GetProfilesAsync(5));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.SaveAsync(Profile("n1", "Nuevo", 5, isDefault: false)));
+        Assert.Equal("[{ corrupto", await GlobalConfigRepository.GetValueAsync("SenderProfilesJson", "TOOLS.EMAIL"));
     }
 
     [Fact]

@@ -32,35 +32,44 @@ namespace MelsaTro.Tools.Modules.Email.Views
         private bool _requiresAuth = false;
         private string _fromAddressText = string.Empty;
         private string? _fromDisplayName;
+        private string _configFromAddress = string.Empty;
+        private string? _configFromDisplayName;
         private int _batchSize = 100;
         private string? _attachmentPath;
         private EmailSenderProfile? _currentSenderProfile;
         private readonly IEmailSenderProfileRepository _senderProfileRepository = new EmailSenderProfileRepository();
         private List<EmailSenderProfile> _senderProfiles = new();
+        // Groups behind a manual list that a UNE change built; null when the user made the list.
+        private List<RecipientGroup>? _manualListGroups;
 
         public EmailClientView()
         {
             InitializeComponent();
             Loaded += EmailClientView_Loaded;
             Unloaded += EmailClientView_Unloaded;
-            // Subscribe to HostContext changes so we can react when UNE changes
-            HostContext.Instance.CurrentUneChanged += HostContext_CurrentUneChanged;
         }
 
         private void EmailClientView_Unloaded(object? sender, RoutedEventArgs e)
         {
             // Detaches from the HostContext singleton, which would otherwise keep this view
-            // referenced.
+            // referenced; Loaded attaches it again.
             HostContext.Instance.CurrentUneChanged -= HostContext_CurrentUneChanged;
         }
 
         private void HostContext_CurrentUneChanged(object? sender, EventArgs e)
         {
             // The reload is queued on the dispatcher because the handlers touch UI controls;
-            // profiles load before recipients.
+            // profiles load before recipients, and a failed profile load still reloads them.
             Dispatcher.InvokeAsync(async () =>
             {
-                await LoadSenderProfilesAsync();
+                try
+                {
+                    await LoadSenderProfilesAsync();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Error cargando perfiles de remitente: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
                 await ReloadRecipientsIfNeeded();
             });
         }
@@ -68,15 +77,16 @@ namespace MelsaTro.Tools.Modules.Email.Views
         /// <summary>
         /// Rebuilds the recipient list for the newly selected UNE from the ticked groups and turns
         /// it into a manual list, so the later send uses this snapshot instead of querying again.
+        /// A later UNE change rebuilds it from the same groups.
         /// </summary>
         private async Task ReloadRecipientsIfNeeded()
         {
             try
             {
-                // If manual recipients flag is set, skip automatic reload
-                if (ManualRecipientsCheckBox.IsChecked == true) return;
+                // If manual recipients flag is set by the user, skip automatic reload
+                if (ManualRecipientsCheckBox.IsChecked == true && _manualListGroups == null) return;
 
-                var options = new List<RecipientGroup>();
+                var options = _manualListGroups ?? new List<RecipientGroup>();
                 if (OwnersCheckBox.IsChecked == true) options.Add(RecipientGroup.Owners);
                 if (TenantsCheckBox.IsChecked == true) options.Add(RecipientGroup.Tenants);
                 if (ParkingCheckBox.IsChecked == true) options.Add(RecipientGroup.Parking);
@@ -103,6 +113,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                     ManualRecipientsTextBox.Visibility = Visibility.Visible;
                     // mark resulting list as consolidated -> flip checkbox to manual
                     ManualRecipientsCheckBox.IsChecked = true;
+                    _manualListGroups = options;
                 });
             }
             catch (Exception ex)
@@ -114,12 +125,14 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
         private async void EmailClientView_Loaded(object? sender, RoutedEventArgs e)
         {
+            // Subscribe to HostContext changes so we can react when UNE changes
+            HostContext.Instance.CurrentUneChanged += HostContext_CurrentUneChanged;
             try
             {
                  await LoadConfigAsync();
                 // Profiles are loaded after the config so the fallback sender values exist when no
                 // profile is found.
-                await LoadSenderProfilesAsync().ConfigureAwait(false);
+                await LoadSenderProfilesAsync();
             }
             catch (System.Exception ex)
             {
@@ -132,8 +145,8 @@ namespace MelsaTro.Tools.Modules.Email.Views
             _server = await GlobalConfigRepository.GetValueAsync("SmtpServer", Section) ?? string.Empty;
             var portValue = await GlobalConfigRepository.GetValueAsync("SmtpPort", Section) ?? "587";
             _user = await GlobalConfigRepository.GetValueAsync("SmtpUser", Section) ?? string.Empty;
-            _fromAddressText = await GlobalConfigRepository.GetValueAsync("SmtpFrom", Section) ?? string.Empty;
-            _fromDisplayName = await GlobalConfigRepository.GetValueAsync("SmtpFromDisplayName", Section);
+            _fromAddressText = _configFromAddress = await GlobalConfigRepository.GetValueAsync("SmtpFrom", Section) ?? string.Empty;
+            _fromDisplayName = _configFromDisplayName = await GlobalConfigRepository.GetValueAsync("SmtpFromDisplayName", Section);
             // A missing value falls back to "587"; a value that fails to parse leaves the port at
             // 0, which SendButton_Click rejects.
             System.Int32.TryParse(portValue, out _port);
@@ -181,6 +194,8 @@ namespace MelsaTro.Tools.Modules.Email.Views
                     // SmtpFromDisplayName config values loaded earlier.
                     _currentSenderProfile = null;
                     SenderProfilesComboBox.SelectedItem = null;
+                    _fromAddressText = _configFromAddress;
+                    _fromDisplayName = _configFromDisplayName;
                     if (!string.IsNullOrWhiteSpace(_fromAddressText))
                     {
                         FromTextBlock.Text = string.IsNullOrWhiteSpace(_fromDisplayName)
@@ -397,14 +412,15 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
                     // send batches
                     int batchIndex = 0;
-                    // A failure on any address ends the rest of that batch; the loop then moves on
-                    // to the next batch, and the final message box still shows.
+                    int failed = 0;
+                    // A failure on one address is logged and counted; the loop moves on to the next
+                    // address, and the final message box tells how many failed.
                     foreach (var batch in batches)
                     {
                         batchIndex++;
-                        try
+                        foreach (var email in batch)
                         {
-                            foreach (var email in batch)
+                            try
                             {
                                 using (var message = new System.Net.Mail.MailMessage())
                                 {
@@ -430,15 +446,19 @@ namespace MelsaTro.Tools.Modules.Email.Views
                                     await AppendLogAsync($"Mail to {email} sent successfully (batch {batchIndex})", "Information", 8004);
                                 }
                             }
-                        }
-                        catch (Exception batchEx)
-                        {
-                            await AppendLogAsync($"Batch {batchIndex} failed: {batchEx}", "Error", 8005);
-                            // continue with next batch
+                            catch (Exception sendEx)
+                            {
+                                failed++;
+                                await AppendLogAsync($"Mail to {email} failed (batch {batchIndex}): {sendEx}", "Error", 8005);
+                                // continue with next address
+                            }
                         }
                     }
 
-                    MessageBox.Show("Proceso de envío finalizado. Revisa el log para detalles.", "Información", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(failed == 0
+                        ? "Proceso de envío finalizado. Revisa el log para detalles."
+                        : $"Proceso de envío finalizado con {failed} de {recipients.Count} envíos fallidos. Revisa el log para detalles.",
+                        "Información", MessageBoxButton.OK, MessageBoxImage.Information);
                     await AppendLogAsync("Send process completed", "Information", 8006);
                 }
             }
@@ -478,6 +498,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
         private void ManualRecipientsCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
+            _manualListGroups = null;
             OwnersCheckBox.IsEnabled = true;
             TenantsCheckBox.IsEnabled = true;
             ParkingCheckBox.IsEnabled = true;
@@ -604,9 +625,10 @@ namespace MelsaTro.Tools.Modules.Email.Views
             }
             catch (Exception ex)
             {
-                // Errors are logged and not rethrown, so the caller receives whatever rows were
-                // read before the failure, possibly none.
+                // Errors are logged and rethrown, so the caller never takes part of the list for all
+                // of it.
                 await AppendLogAsync("Error fetching recipients for type " + groupType + ": " + ex.Message, "Error", 8010).ConfigureAwait(false);
+                throw;
             }
 
             // Normalize: split by separators, trim, dedupe case-insensitively

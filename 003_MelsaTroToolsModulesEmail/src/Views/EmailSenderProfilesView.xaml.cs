@@ -20,28 +20,43 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
             Loaded += EmailSenderProfilesView_Loaded;
             Unloaded += EmailSenderProfilesView_Unloaded;
-            HostContext.Instance.CurrentUneChanged += HostContext_CurrentUneChanged;
         }
 
         private void EmailSenderProfilesView_Unloaded(object sender, RoutedEventArgs e)
         {
             // Removes the subscription so the shared HostContext does not keep this view alive
-            // after unload.
+            // after unload; Loaded adds it again.
             HostContext.Instance.CurrentUneChanged -= HostContext_CurrentUneChanged;
         }
 
         private async void EmailSenderProfilesView_Loaded(object sender, RoutedEventArgs e)
         {
-            await ReloadAsync().ConfigureAwait(false);
+            HostContext.Instance.CurrentUneChanged += HostContext_CurrentUneChanged;
+            // Without ConfigureAwait(false) the catch runs on the UI thread.
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error cargando perfiles: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void HostContext_CurrentUneChanged(object sender, EventArgs e)
         {
             // The business-unit change can be raised off the UI thread, so the reload runs through
-            // the dispatcher.
+            // the dispatcher, which also shows its errors.
             await Dispatcher.InvokeAsync(async () =>
             {
-                await ReloadAsync();
+                try
+                {
+                    await ReloadAsync();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Error cargando perfiles: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }).Task.ConfigureAwait(false);
         }
 
@@ -167,10 +182,10 @@ namespace MelsaTro.Tools.Modules.Email.Views
                     UneId = isGlobal ? null : uneId
                 };
 
-                await _repository.SaveAsync(profile).ConfigureAwait(false);
+                await _repository.SaveAsync(profile);
                 // Reloading reselects the first row, so the form shows that profile rather than
                 // the one just saved.
-                await ReloadAsync().ConfigureAwait(false);
+                await ReloadAsync();
             }
             catch (Exception ex)
             {
@@ -190,8 +205,8 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
             try
             {
-                await _repository.DeleteAsync(profile.Id).ConfigureAwait(false);
-                await ReloadAsync().ConfigureAwait(false);
+                await _repository.DeleteAsync(profile.Id);
+                await ReloadAsync();
             }
             catch (Exception ex)
             {
