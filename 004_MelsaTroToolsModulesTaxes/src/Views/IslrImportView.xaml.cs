@@ -108,9 +108,10 @@ namespace MelsaTro.Tools.Modules.Taxes.Views
             }
             catch (Exception ex)
             {
-                // This catch may run off the UI thread; MessageBox.Show is called directly here,
-                // without the Dispatcher.
-                MessageBox.Show($"Error leyendo XML: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // This catch may run off the UI thread, so the dialog is shown through the
+                // Dispatcher.
+                await Dispatcher.InvokeAsync(() =>
+                    MessageBox.Show($"Error leyendo XML: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error));
             }
         }
 
