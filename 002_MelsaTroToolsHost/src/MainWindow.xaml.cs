@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -285,8 +286,12 @@ public partial class MainWindow : Window
         }
     }
 
+    // One write at a time: the fire-and-forget writes would otherwise overlap on the same file.
+    private static readonly SemaphoreSlim HostLogGate = new(1, 1);
+
     private static async Task AppendHostLogAsync(string text, string level = "Information")
     {
+        await HostLogGate.WaitAsync().ConfigureAwait(false);
         try
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -297,5 +302,9 @@ public partial class MainWindow : Window
             await File.AppendAllTextAsync(logFile, line).ConfigureAwait(false);
         }
         catch { }
+        finally
+        {
+            HostLogGate.Release();
+        }
     }
 }
