@@ -130,12 +130,12 @@ public sealed class UneDto
     public string? WebSite { get; set; }
 
     // Paso 9: Opcional/Avanzado
-    public int? TransitariaDEBE { get; set; }
-    public int? TransitariaHABER { get; set; }
+    public int? TransitoriaDEBE { get; set; }
+    public int? TransitoriaHABER { get; set; }
     public bool? Autonomo { get; set; }
     public bool? FondosSeparados { get; set; }
     public int? IdContratoTC { get; set; }
-    public int? TransitariaTC { get; set; }
+    public int? TransitoriaTC { get; set; }
     public bool? IgnorarMultialicuota { get; set; }
     public decimal? LPHAporteEmpleado { get; set; }
     public decimal? LPHAporteEmpleador { get; set; }

@@ -76,7 +76,7 @@ public class CoreRepositoryTests(DatabaseFixture database)
         Assert.Equal("Cuota", une.EtiquetaIngresoPorAlicuota);
         Assert.Equal(12.5m, une.InteresesMora);
         Assert.Equal(5000, une.AvisosNotasAlPie!.Length);
-        Assert.Equal(77, une.TransitariaTC);
+        Assert.Equal(77, une.TransitoriaTC);
         Assert.Equal(fecha, une._FechaCreado);
         Assert.True(une.HideCreditsOnCondosPreview);
         Assert.Null(une.InicioFactura);
