@@ -134,7 +134,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                 // profile is found.
                 await LoadSenderProfilesAsync();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MessageBox.Show("Error cargando configuración SMTP: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -149,7 +149,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
             _fromDisplayName = _configFromDisplayName = await GlobalConfigRepository.GetValueAsync("SmtpFromDisplayName", Section);
             // A missing value falls back to "587"; a value that fails to parse leaves the port at
             // 0, which SendButton_Click rejects.
-            System.Int32.TryParse(portValue, out _port);
+            int.TryParse(portValue, out _port);
 
             var useSsl = await GlobalConfigRepository.GetValueAsync("SmtpUseSsl", Section);
             var requiresAuth = await GlobalConfigRepository.GetValueAsync("SmtpRequiresAuth", Section);
@@ -163,7 +163,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
             var batchValue = await GlobalConfigRepository.GetValueAsync("SmtpBatchSize", Section);
             // Missing, non-numeric, zero or negative values keep the default of 100, so Chunk
             // always receives a positive size.
-            if (!string.IsNullOrWhiteSpace(batchValue) && System.Int32.TryParse(batchValue, out var bs) && bs > 0)
+            if (!string.IsNullOrWhiteSpace(batchValue) && int.TryParse(batchValue, out var bs) && bs > 0)
             {
                 _batchSize = bs;
             }
@@ -284,7 +284,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                 // Recipients come back trimmed and deduplicated; an empty result stops the send
                 // before validation.
                 var recipients = await GetRecipientsAsync();
-                System.Net.Mail.MailAddress? fromAddress;
+                MailAddress? fromAddress;
                 if (recipients.Count == 0)
                 {
                     MessageBox.Show("Debe seleccionar al menos un grupo de destinatarios o especificar correos manualmente.", "Sin destinatarios", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -376,8 +376,8 @@ namespace MelsaTro.Tools.Modules.Email.Views
                 // Built only after confirmation, from whatever profile or config values are
                 // current at this moment.
                 fromAddress = string.IsNullOrWhiteSpace(_fromDisplayName)
-                    ? new System.Net.Mail.MailAddress(_fromAddressText!)
-                    : new System.Net.Mail.MailAddress(_fromAddressText!, _fromDisplayName);
+                    ? new MailAddress(_fromAddressText)
+                    : new MailAddress(_fromAddressText, _fromDisplayName);
                 recipients = validRecipients;
 
                 // prepare batches
@@ -386,7 +386,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                 // Start detailed logging about the send operation
                 await AppendLogAsync($"Attempt send | Subject: {subject} | TotalRecipients: {recipients.Count} | Batches: {batches.Count} | BatchSize: {_batchSize} | Attachment: {(_attachmentPath != null ? Path.GetFileName(_attachmentPath) : "none")} | From: {_fromAddressText} | User: {_user}", "Information", 8001);
 
-                using (var client = new System.Net.Mail.SmtpClient(_server!, _port))
+                using (var client = new SmtpClient(_server, _port))
                 {
                     client.EnableSsl = _useSsl;
 
@@ -401,7 +401,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                         // With authentication required and no configured password, the send stops
                         // here before any message goes out.
                         if (!string.IsNullOrWhiteSpace(pass))
-                            client.Credentials = new System.Net.NetworkCredential(_user, pass);
+                            client.Credentials = new NetworkCredential(_user, pass);
                         else
                         {
                             MessageBox.Show("La configuración SMTP requiere autenticación pero no hay contraseña disponible.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -422,7 +422,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                         {
                             try
                             {
-                                using (var message = new System.Net.Mail.MailMessage())
+                                using (var message = new MailMessage())
                                 {
                                     message.From = fromAddress;
                                     message.To.Add(email);
@@ -437,8 +437,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                                     {
                                         // The attachment belongs to this message and is disposed
                                         // together with it at the end of the using block.
-                                        var a = new System.Net.Mail.Attachment(_attachmentPath);
-                                        message.Attachments.Add(a);
+                                        message.Attachments.Add(new Attachment(_attachmentPath));
                                     }
 
                                     await AppendLogAsync($"Sending batch {batchIndex}/{batches.Count} to {email}", "Information", 8003);
@@ -568,8 +567,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
 
                 foreach (var g in options)
                 {
-                    var groupType = g.ToString();
-                    var emails = await FetchEmailsForGroupAsync(groupType).ConfigureAwait(false);
+                    var emails = await FetchEmailsForGroupAsync(g.ToString()).ConfigureAwait(false);
                     recipients.AddRange(emails);
                 }
             }
@@ -599,7 +597,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
                 await using var conn = new SqlConnection(cs);
                 await conn.OpenAsync().ConfigureAwait(false);
                 await using var cmd = conn.CreateCommand();
-                cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandText = spName;
 
                 cmd.Parameters.AddWithValue("@Type", groupType);
@@ -632,13 +630,12 @@ namespace MelsaTro.Tools.Modules.Email.Views
             }
 
             // Normalize: split by separators, trim, dedupe case-insensitively
-            var final = results
+            return results
                 .SelectMany(r => r.Split(new[] { ';', ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                 .Select(s => s.Trim())
                 .Where(s => !string.IsNullOrWhiteSpace(s))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            return final;
         }
 
         /// <summary>
