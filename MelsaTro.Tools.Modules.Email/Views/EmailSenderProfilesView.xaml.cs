@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using MelsaTro.Tools.Modules.Email;
@@ -60,7 +61,7 @@ namespace MelsaTro.Tools.Modules.Email.Views
             }).Task.ConfigureAwait(false);
         }
 
-        private async System.Threading.Tasks.Task ReloadAsync()
+        private async Task ReloadAsync()
         {
             var uneId = HostContext.Instance.CurrentUneId;
             var uneName = HostContext.Instance.CurrentUneName;
