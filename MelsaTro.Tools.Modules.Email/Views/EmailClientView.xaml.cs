@@ -2,7 +2,6 @@ using System.Net.Mail;
 using MelsaTro.Tools.Core.Infrastructure;
 using MelsaTro.Tools.Core.Configuration;
 using MelsaTro.Tools.Core.Logging;
-using MelsaTro.Tools.UI.Controls;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace MelsaTro.Tools.Modules.Email.Views
 {

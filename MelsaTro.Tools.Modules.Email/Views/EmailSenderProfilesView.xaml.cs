@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using MelsaTro.Tools.Modules.Email;
 using MelsaTro.Tools.Core.Infrastructure;
 
 namespace MelsaTro.Tools.Modules.Email.Views

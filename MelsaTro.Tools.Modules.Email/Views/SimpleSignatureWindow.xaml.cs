@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using MelsaTro.Tools.UI.Controls;
 
 namespace MelsaTro.Tools.Modules.Email.Views
 {
