@@ -32,7 +32,21 @@ namespace MelsaTro.Tools.Modules.Email.Views
         private async void EmailSenderProfilesView_Loaded(object sender, RoutedEventArgs e)
         {
             HostContext.Instance.CurrentUneChanged += HostContext_CurrentUneChanged;
-            // Without ConfigureAwait(false) the catch runs on the UI thread.
+            await ReloadShowingErrorsAsync();
+        }
+
+        private async void HostContext_CurrentUneChanged(object sender, EventArgs e)
+        {
+            // The business-unit change can be raised off the UI thread, so the reload runs through
+            // the dispatcher, which also shows its errors.
+            await Dispatcher.InvokeAsync(ReloadShowingErrorsAsync).Task.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Called on the UI thread; without ConfigureAwait(false) the catch runs there too.
+        /// </summary>
+        private async Task ReloadShowingErrorsAsync()
+        {
             try
             {
                 await ReloadAsync();
@@ -41,23 +55,6 @@ namespace MelsaTro.Tools.Modules.Email.Views
             {
                 MessageBox.Show("Error cargando perfiles: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-        }
-
-        private async void HostContext_CurrentUneChanged(object sender, EventArgs e)
-        {
-            // The business-unit change can be raised off the UI thread, so the reload runs through
-            // the dispatcher, which also shows its errors.
-            await Dispatcher.InvokeAsync(async () =>
-            {
-                try
-                {
-                    await ReloadAsync();
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show("Error cargando perfiles: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-            }).Task.ConfigureAwait(false);
         }
 
         private async Task ReloadAsync()
